@@ -1,12 +1,12 @@
 using System.Windows.Input;
 
-namespace ZALVEVO.ToolHub.Modules.Provisioning;
+namespace ZALVEVO.ToolHub.Core.Ui;
 
 /// <summary>
 /// Blocks re-entry while a run is in progress: CanExecute stays false until the task ends, whether
 /// it succeeds or faults.
 /// </summary>
-internal sealed class AsyncRelayCommand : ICommand
+public sealed class AsyncRelayCommand : ICommand
 {
     private readonly Func<Task> executeAsync;
     private readonly Func<bool>? canExecute;

@@ -1,8 +1,8 @@
 using System.Windows.Input;
 
-namespace ZALVEVO.ToolHub.Modules.Flash;
+namespace ZALVEVO.ToolHub.Core.Ui;
 
-internal sealed class RelayCommand : ICommand
+public sealed class RelayCommand : ICommand
 {
     private readonly Action? execute;
     private readonly Func<bool>? canExecute;
