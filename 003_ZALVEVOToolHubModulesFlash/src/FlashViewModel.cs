@@ -22,8 +22,8 @@ internal sealed class FlashViewModel : IDisposable, IModuleNavigationGuard, INot
         FlashEspToolService espToolService,
         FlashOtaClient otaClient,
         PmSoftwareVersionClient pmSoftwareVersionClient,
-        ILogService logService,
-        IUserPromptService userPromptService)
+        ILogService? logService,
+        IUserPromptService? userPromptService)
     {
         Auto = new FlashAutoViewModel(
             espToolService,
