@@ -133,4 +133,16 @@ public partial class ProvisioningView : System.Windows.Controls.UserControl
 
         e.Handled = true;
     }
+
+    private static T? FindVisualParent<T>(DependencyObject child)
+        where T : DependencyObject
+    {
+        var current = System.Windows.Media.VisualTreeHelper.GetParent(child);
+        while (current is not null and not T)
+        {
+            current = System.Windows.Media.VisualTreeHelper.GetParent(current);
+        }
+
+        return current as T;
+    }
 }

@@ -17,6 +17,7 @@ using ZALVEVO.ToolHub.Core.App;
 using ZALVEVO.ToolHub.Core.Logging;
 using ZALVEVO.ToolHub.Core.Modules;
 using ZALVEVO.ToolHub.Core.Serial;
+using ZALVEVO.ToolHub.Core.Ui;
 
 namespace ZALVEVO.ToolHub.Modules.Provisioning;
 

@@ -1,0 +1,9 @@
+namespace ZALVEVO.ToolHub.Modules.Provisioning;
+
+internal enum ProvisioningLogLevel
+{
+    Info,
+    Warning,
+    Error,
+    Success
+}
