@@ -808,6 +808,7 @@ internal sealed partial class ProvisioningViewModel : INotifyPropertyChanged, IM
 
     private async Task EspNowScanAsync()
     {
+        BeginDriverPromptSession();
         EspNowToken = string.Empty;
         ClearDiscoveredTargets();
         var waitPerChannelMs = EspNowScanWaitMs;
@@ -833,6 +834,7 @@ internal sealed partial class ProvisioningViewModel : INotifyPropertyChanged, IM
 
     private async Task EspNowApplyAsync()
     {
+        BeginDriverPromptSession();
         if (string.IsNullOrWhiteSpace(EspNowSsid))
         {
             SetStatus("Wi-Fi name (SSID) is required", ProvisioningLogLevel.Error);
@@ -860,6 +862,7 @@ internal sealed partial class ProvisioningViewModel : INotifyPropertyChanged, IM
 
     private async Task EspNowStatusAsync()
     {
+        BeginDriverPromptSession();
         var targets = BuildTargetsArgument();
         if (string.IsNullOrWhiteSpace(targets))
         {
@@ -881,6 +884,7 @@ internal sealed partial class ProvisioningViewModel : INotifyPropertyChanged, IM
 
     private async Task EspNowRebootAsync()
     {
+        BeginDriverPromptSession();
         var targets = BuildTargetsArgument();
         if (string.IsNullOrWhiteSpace(targets))
         {
@@ -902,6 +906,7 @@ internal sealed partial class ProvisioningViewModel : INotifyPropertyChanged, IM
 
     private async Task EspNowResetWifiAsync()
     {
+        BeginDriverPromptSession();
         var targets = BuildTargetsArgument();
         if (string.IsNullOrWhiteSpace(targets))
         {
