@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Media;
 using ZALVEVO.ToolHub.App.ViewModels;
 
 namespace ZALVEVO.ToolHub.App;
@@ -114,6 +115,17 @@ public partial class MainWindow : System.Windows.Window
         }
 
         return element.GetType().Name;
+    }
+
+    private static T? FindAncestor<T>(DependencyObject? element)
+        where T : DependencyObject
+    {
+        while (element is not null && element is not T)
+        {
+            element = VisualTreeHelper.GetParent(element);
+        }
+
+        return element as T;
     }
 
     private static string GetContentText(System.Windows.Controls.Primitives.ButtonBase button)

@@ -1,3 +1,4 @@
+using System.IO;
 using ZALVEVO.ToolHub.Core.Logging;
 using ZALVEVO.ToolHub.Core.Modules;
 using ZALVEVO.ToolHub.Core.Tools;

@@ -1,6 +1,7 @@
 using ZALVEVO.ToolHub.Core.App;
 using ZALVEVO.ToolHub.Core.Tools;
 using System.Globalization;
+using System.IO;
 using System.IO.Compression;
 using System.Net.Http;
 using System.Security.Cryptography;

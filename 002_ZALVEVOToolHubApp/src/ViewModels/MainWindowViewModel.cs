@@ -1,14 +1,277 @@
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
+using System.Windows;
 using System.Windows.Data;
 using System.Windows.Input;
-using ZALVEVO.ToolHub.App.Infrastructure;
+using ZALVEVO.ToolHub.App.Views;
+using ZALVEVO.ToolHub.Core.Ui;
 using ZALVEVO.ToolHub.Core.App;
 using ZALVEVO.ToolHub.Core.Logging;
+using ZALVEVO.ToolHub.Core.Modules;
 using ZALVEVO.ToolHub.Core.Tools;
 
 namespace ZALVEVO.ToolHub.App.ViewModels;
+
+/// <summary>
+/// Backs the main window: the sidebar (built-in modules, installed tools, then the Tool Library
+/// action), the home cards, the page shown in the content area and the hub's self-update.
+/// </summary>
+public sealed class MainWindowViewModel : INotifyPropertyChanged
+{
+    private readonly IServiceProvider serviceProvider;
+    private readonly IModuleRegistry moduleRegistry;
+    private readonly IDynamicModuleLoader moduleLoader;
+    private readonly IToolCatalogService catalogService;
+    private readonly IToolInstallService installService;
+    private readonly IAppVersionProvider appVersionProvider;
+    private readonly IUpdateService updateService;
+    private readonly ILogService logService;
+    private readonly SidebarToolItemViewModel toolLibraryItem;
+    private IReadOnlyList<IModule> installedModules = [];
+    private SidebarToolItemViewModel? selectedSidebarItem;
+    private object? currentView;
+
+    public MainWindowViewModel(
+        IServiceProvider serviceProvider,
+        IModuleRegistry moduleRegistry,
+        IDynamicModuleLoader moduleLoader,
+        IToolCatalogService catalogService,
+        IToolInstallService installService,
+        IAppVersionProvider appVersionProvider,
+        IUpdateService updateService,
+        ILogService logService)
+    {
+        this.serviceProvider = serviceProvider;
+        this.moduleRegistry = moduleRegistry;
+        this.moduleLoader = moduleLoader;
+        this.catalogService = catalogService;
+        this.installService = installService;
+        this.appVersionProvider = appVersionProvider;
+        this.updateService = updateService;
+        this.logService = logService;
+        OpenToolLibraryCommand = new RelayCommand(OpenToolLibrary);
+        OpenStartCommand = new RelayCommand(OpenStart);
+        toolLibraryItem = new SidebarToolItemViewModel("Tool Library", OpenToolLibraryCommand);
+        SidebarItems = new ObservableCollection<SidebarToolItemViewModel>();
+        HomeCards = new ObservableCollection<HomeToolCardViewModel>();
+        // Installed tools join once OnShellLoaded has read the store.
+        RebuildModuleLists(new Dictionary<string, InstalledToolRecord>());
+        currentView = new StartView { DataContext = new StartViewModel(this, catalogService, installService, appVersionProvider, logService) };
+    }
+
+    public event PropertyChangedEventHandler? PropertyChanged;
+
+    public ObservableCollection<SidebarToolItemViewModel> SidebarItems { get; }
+
+    public ObservableCollection<HomeToolCardViewModel> HomeCards { get; }
+
+    public ICommand OpenToolLibraryCommand { get; }
+
+    public ICommand OpenStartCommand { get; }
+
+    /// <summary>
+    /// Built-in modules ship with the hub, so their version is the hub's own.
+    /// </summary>
+    public string BuiltInModuleVersion => appVersionProvider.CurrentVersion;
+
+    public object? CurrentView
+    {
+        get => currentView;
+        private set
+        {
+            currentView = value;
+            OnPropertyChanged();
+        }
+    }
+
+    /// <summary>
+    /// Choosing a sidebar entry opens it; the selection follows the page actually shown, so a
+    /// refused change falls back to the current entry.
+    /// </summary>
+    public SidebarToolItemViewModel? SelectedSidebarItem
+    {
+        get => selectedSidebarItem;
+        set
+        {
+            if (value is null || ReferenceEquals(value, selectedSidebarItem)) return;
+            if (value.IsLibraryAction) value.Command?.Execute(null);
+            else if (value.Module is not null) OpenModule(value.Module);
+        }
+    }
+
+    public bool IsBuiltInModuleId(string id)
+    {
+        return moduleRegistry.Modules.Any(module => string.Equals(module.Id, id, StringComparison.OrdinalIgnoreCase));
+    }
+
+    /// <summary>
+    /// A tool without an access code installs freely; otherwise the technician must enter it.
+    /// </summary>
+    public bool EnsureToolInstallAccess(ToolCatalogItem tool)
+    {
+        if (string.IsNullOrWhiteSpace(tool.AccessCodeSha256)) return true;
+        var dialog = new ToolAccessCodeDialog(tool.DisplayName, tool.AccessCodeSha256) { Owner = Application.Current.MainWindow };
+        dialog.ShowDialog();
+        return dialog.IsAuthorized;
+    }
+
+    public async Task RefreshInstalledToolModulesAsync()
+    {
+        var records = await installService.GetInstalledToolsAsync().ConfigureAwait(true);
+        installedModules = moduleLoader.LoadInstalledModules(records);
+        RebuildModuleLists(records.ToDictionary(record => record.Id, StringComparer.OrdinalIgnoreCase));
+    }
+
+    public async Task OpenModuleFromStartAsync(string id, string displayName)
+    {
+        var module = FindModule(id);
+        if (module is null)
+        {
+            // A tool installed elsewhere in this session may not be loaded yet.
+            await RefreshInstalledToolModulesAsync().ConfigureAwait(true);
+            module = FindModule(id);
+        }
+
+        if (module is null)
+        {
+            logService.Warning($"Module could not be opened: {displayName} ({id})");
+            ShowMessage(displayName + " could not be loaded. See the hub log.");
+            return;
+        }
+
+        OpenModule(module);
+    }
+
+    public async void OnShellLoaded()
+    {
+        try
+        {
+            await RefreshInstalledToolModulesAsync().ConfigureAwait(true);
+        }
+        catch (Exception ex)
+        {
+            logService.Warning("Installed tools could not be loaded: " + ex.Message);
+        }
+
+        await CheckForHubUpdateAsync().ConfigureAwait(true);
+    }
+
+    public void LogUiInteraction(string action, string element, string value)
+    {
+        logService.Info($"UI {action}: {element} = {value}");
+    }
+
+    private async Task CheckForHubUpdateAsync()
+    {
+        UpdatePromptDialog? dialog = null;
+        try
+        {
+            var version = await updateService.CheckForUpdateAsync().ConfigureAwait(true);
+            if (version is null) return;
+            logService.Info("Hub update available: " + version);
+
+            // Shown modeless: the dialog stays open after Update now and reports the download.
+            dialog = new UpdatePromptDialog(version) { Owner = Application.Current.MainWindow };
+            dialog.Show();
+            if (!await dialog.WaitForDecisionAsync().ConfigureAwait(true)) return;
+
+            dialog.BeginInstall();
+            var progress = new Progress<int>(percent => dialog.UpdateBusyMessage($"Downloading update {version}... {percent}%"));
+            await updateService.DownloadUpdateAsync(progress).ConfigureAwait(true);
+            dialog.ShowRestarting();
+            logService.Info("Hub update downloaded, restarting into " + version);
+            updateService.ApplyUpdateAndRestart();
+        }
+        catch (Exception ex)
+        {
+            logService.Error("Hub update failed: " + ex.Message);
+            dialog?.CloseAfterBusy();
+        }
+    }
+
+    private void OpenStart()
+    {
+        if (!TryLeaveCurrentView()) return;
+        CurrentView = new StartView { DataContext = new StartViewModel(this, catalogService, installService, appVersionProvider, logService) };
+        Select(null);
+    }
+
+    private void OpenToolLibrary()
+    {
+        if (!TryLeaveCurrentView()) return;
+        CurrentView = new ToolLibraryView { DataContext = new ToolLibraryViewModel(this, catalogService, installService, appVersionProvider, logService) };
+        Select(toolLibraryItem);
+    }
+
+    private void OpenModule(IModule module)
+    {
+        if (!TryLeaveCurrentView()) return;
+        // Each visit gets a fresh view: a module's view model ends itself in OnNavigatingFrom.
+        CurrentView = module.CreateView(serviceProvider);
+        Select(SidebarItems.FirstOrDefault(item => item.Module == module));
+        logService.Info("Module opened: " + module.DisplayName);
+    }
+
+    private bool TryLeaveCurrentView()
+    {
+        if ((CurrentView as FrameworkElement)?.DataContext is not IModuleNavigationGuard guard) return true;
+        if (!guard.CanNavigateAway(out var reason))
+        {
+            ShowMessage(reason);
+            // The sidebar may already show the refused entry; put it back once its change is done.
+            Application.Current.Dispatcher.InvokeAsync(() => OnPropertyChanged(nameof(SelectedSidebarItem)));
+            return false;
+        }
+
+        guard.OnNavigatingFrom();
+        return true;
+    }
+
+    private void Select(SidebarToolItemViewModel? item)
+    {
+        selectedSidebarItem = item;
+        OnPropertyChanged(nameof(SelectedSidebarItem));
+    }
+
+    private IModule? FindModule(string id)
+    {
+        return moduleRegistry.Modules.Concat(installedModules)
+            .FirstOrDefault(module => string.Equals(module.Id, id, StringComparison.OrdinalIgnoreCase));
+    }
+
+    private void RebuildModuleLists(IReadOnlyDictionary<string, InstalledToolRecord> recordsById)
+    {
+        var selectedModule = selectedSidebarItem?.Module;
+        SidebarItems.Clear();
+        HomeCards.Clear();
+        foreach (var module in moduleRegistry.Modules.Concat(installedModules))
+        {
+            SidebarItems.Add(new SidebarToolItemViewModel(module));
+            var description = recordsById.TryGetValue(module.Id, out var record) ? record.Description : "Built-in module";
+            HomeCards.Add(new HomeToolCardViewModel(module.DisplayName, description, new RelayCommand(() => OpenModule(module))));
+        }
+
+        SidebarItems.Add(toolLibraryItem);
+        // Clearing the list dropped the sidebar's selection; the page shown has not changed.
+        if (selectedSidebarItem is not null)
+        {
+            Select(selectedSidebarItem.IsLibraryAction
+                ? toolLibraryItem
+                : SidebarItems.FirstOrDefault(item => item.Module == selectedModule));
+        }
+    }
+
+    private static void ShowMessage(string message)
+    {
+        MessageBox.Show(Application.Current.MainWindow, message, "ZALVEVO ToolHub", MessageBoxButton.OK, MessageBoxImage.Information);
+    }
+
+    private void OnPropertyChanged([CallerMemberName] string? propertyName = null)
+    {
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+    }
+}
 
 /// <summary>
 /// Backs the tool library page. It merges the catalog with installed records, filters by hub

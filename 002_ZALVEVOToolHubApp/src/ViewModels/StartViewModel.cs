@@ -5,7 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
-using ZALVEVO.ToolHub.App.Infrastructure;
+using ZALVEVO.ToolHub.Core.Ui;
 using ZALVEVO.ToolHub.Core.App;
 using ZALVEVO.ToolHub.Core.Logging;
 using ZALVEVO.ToolHub.Core.Tools;
