@@ -148,7 +148,7 @@ public sealed class ToolLibraryTests : IDisposable
         var tools = await new ToolCatalogService(new UpdateSettings(feed.Address + "/", "stable")).GetToolsAsync();
 
         Assert.Equal(["sample-counter", "service-tool", "future-tool"], tools.Select(tool => tool.Id));
-        Assert.Equal(Convert.ToHexStringLower(SHA256.HashData("1234"u8)), tools[1].AccessCodeSha256);
+        Assert.Equal("30c2a713af6e11fc7f03dc0c5983f5f599d4df0ad116ea254c99e4b3e63a5bd2", tools[1].AccessCodeSha256);
         Assert.Equal("99.0", tools[2].MinHubVersion);
         await Assert.ThrowsAsync<HttpRequestException>(() => new ToolCatalogService(new UpdateSettings(feed.Address + "/missing", "stable")).GetToolsAsync());
     }
