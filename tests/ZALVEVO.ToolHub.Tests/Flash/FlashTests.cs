@@ -10,8 +10,8 @@ using ZALVEVO.ToolHub.Modules.Flash;
 namespace ZALVEVO.ToolHub.Tests.Flash;
 
 /// <summary>
-/// These tests set process environment variables (PYTHONPATH, the device image folder, the server
-/// addresses), so they never run alongside each other.
+/// These tests set process environment variables (PYTHONPATH, the server addresses), so they
+/// never run alongside each other.
 /// </summary>
 [CollectionDefinition(Name, DisableParallelization = true)]
 public sealed class FlashEnvironmentCollection
@@ -79,9 +79,9 @@ public sealed class FlashEspToolServiceTests : IDisposable
 
     public FlashEspToolServiceTests()
     {
-        // esptool runs as `python3 -m esptool` and finds the device's image through this folder.
+        // esptool runs as `python3 -m esptool`. The device images stay in the default folder, which
+        // devices started by other test classes at the same time share.
         Environment.SetEnvironmentVariable("PYTHONPATH", StandInProcess.StubsDirectory);
-        Environment.SetEnvironmentVariable("XK_DEVICE_STANDIN_DIR", workDirectory.FullName);
     }
 
     public void Dispose() => workDirectory.Delete(recursive: true);
@@ -118,7 +118,7 @@ public sealed class FlashEspToolServiceTests : IDisposable
 
         Assert.True(flashed && erased);
         Assert.Equal(100, progress.Values.Last());
-        var image = File.ReadAllBytes(Path.Combine(workDirectory.FullName, port.Trim('/').Replace('/', '_') + ".bin"));
+        var image = File.ReadAllBytes(Path.Combine(Path.GetTempPath(), "xk-device-standin", port.Trim('/').Replace('/', '_') + ".bin"));
         Assert.Equal(firmware, image.AsSpan(0x10000, firmware.Length).ToArray());
         Assert.All(image.AsSpan(0xD000, 0x2000).ToArray(), value => Assert.Equal(0xFF, value));
         Assert.Equal(new DeviceInfo("AA:BB:CC:DD:EE:01", "1.4.2", 0x10000), await service.ReadDeviceInfoAsync(port, CancellationToken.None));
