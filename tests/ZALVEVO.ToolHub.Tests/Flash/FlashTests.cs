@@ -1,9 +1,11 @@
 using System.Buffers.Binary;
+using System.Diagnostics;
 using System.Net;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using ZALVEVO.ToolHub.Core.App;
 using ZALVEVO.ToolHub.Core.Manifest;
 using ZALVEVO.ToolHub.Modules.Flash;
 
@@ -34,12 +36,12 @@ internal static class FlashImages
         return image;
     }
 
-    public static byte[] Table()
+    public static byte[] Table(uint otaData = 0xD000, uint factory = 0x10000, uint ota0 = 0x110000)
     {
         var entries = new (string Name, byte Type, byte SubType, uint Offset, uint Size)[]
         {
-            ("nvs", 1, 2, 0x9000, 0x4000), ("otadata", 1, 0, 0xD000, 0x2000),
-            ("factory", 0, 0, 0x10000, 0x100000), ("ota_0", 0, 0x10, 0x110000, 0x100000)
+            ("nvs", 1, 2, 0x9000, 0x4000), ("otadata", 1, 0, otaData, 0x2000),
+            ("factory", 0, 0, factory, 0x100000), ("ota_0", 0, 0x10, ota0, 0x100000)
         };
         var table = Enumerable.Repeat((byte)0xFF, 0x1000).ToArray();
         for (var i = 0; i < entries.Length; i++)
@@ -60,6 +62,10 @@ internal static class FlashImages
 
 internal sealed class RecordingProgress : IProgress<int>
 {
+    private readonly Action<int>? onReport;
+
+    public RecordingProgress(Action<int>? onReport = null) => this.onReport = onReport;
+
     public List<int> Values { get; } = new();
 
     public void Report(int value)
@@ -68,6 +74,8 @@ internal sealed class RecordingProgress : IProgress<int>
         {
             Values.Add(value);
         }
+
+        onReport?.Invoke(value);
     }
 }
 
@@ -99,29 +107,12 @@ public sealed class FlashEspToolServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task FlashesFactoryAndErasesOtaDataSoThatTheDeviceBootsIt()
+    public async Task LedTestTurnsOnAndOff()
     {
-        using var device = new StandInProcess("xk_device.py", "--mac", "AA:BB:CC:DD:EE:01");
-        var port = device.Address;
-        // A device running ota_0 (otadata written) with an older version.
-        var segments = new[] { (0x8000u, FlashImages.Table()), (0xD000u, new byte[32]), (0x110000u, FlashImages.App("1.0.0")) }
-            .Select(segment => new FlashSegment(segment.Item1, WriteFile($"{segment.Item1:X}.bin", segment.Item2)))
-            .ToArray();
-        Assert.True(await service.WriteFlashSegmentsAsync(port, segments, null, null, CancellationToken.None));
-        Assert.Equal(0x110000u, (await service.ReadDeviceInfoAsync(port, CancellationToken.None))!.PartitionAddress);
+        using var device = new StandInProcess("xk_device.py");
 
-        var table = await service.ReadPartitionTableAsync(port, CancellationToken.None);
-        var firmware = FlashImages.App("1.4.2");
-        var progress = new RecordingProgress();
-        var flashed = await service.FlashFactoryAsync(port, table!.Factory!.Offset, WriteFile("fw.bin", firmware), progress, null, CancellationToken.None);
-        var erased = await service.EraseRegionAsync(port, table.OtaData!.Offset, table.OtaData.Size, CancellationToken.None);
-
-        Assert.True(flashed && erased);
-        Assert.Equal(100, progress.Values.Last());
-        var image = File.ReadAllBytes(Path.Combine(Path.GetTempPath(), "xk-device-standin", port.Trim('/').Replace('/', '_') + ".bin"));
-        Assert.Equal(firmware, image.AsSpan(0x10000, firmware.Length).ToArray());
-        Assert.All(image.AsSpan(0xD000, 0x2000).ToArray(), value => Assert.Equal(0xFF, value));
-        Assert.Equal(new DeviceInfo("AA:BB:CC:DD:EE:01", "1.4.2", 0x10000), await service.ReadDeviceInfoAsync(port, CancellationToken.None));
+        Assert.True(await service.SendLedTestAsync(device.Address, true, CancellationToken.None));
+        Assert.True(await service.SendLedTestAsync(device.Address, false, CancellationToken.None));
     }
 
     [Fact]
@@ -220,6 +211,167 @@ public sealed class FlashServerTests : IDisposable
 
         Assert.Equal(firmware, File.ReadAllBytes(path));
         await Assert.ThrowsAsync<InvalidDataException>(() => client.DownloadFirmwareAsync("bad", CancellationToken.None));
+    }
+}
+
+/// <summary>
+/// FlashDeviceSteps built as FlashTabViewModel builds it, against device stand-ins, the esptool
+/// stand-in and xk_http.py serving a copy of stubs/feed with make_firmware.py run on it.
+/// </summary>
+[Collection(FlashEnvironmentCollection.Name)]
+public sealed class FlashDeviceStepsTests : IDisposable
+{
+    private const string Authorization = "Basic Zmxhc2g6dGVzdA==";
+    private static readonly FlashModelOption Plug = new("XK Plug", "xk-plug");
+    private readonly DirectoryInfo feed = Directory.CreateTempSubdirectory("flash-steps-");
+    private readonly FlashEspToolService espToolService = new();
+    private readonly FlashDeviceSteps steps;
+    private readonly StandInProcess server;
+
+    public FlashDeviceStepsTests()
+    {
+        var source = Path.Combine(StandInProcess.StubsDirectory, "feed");
+        foreach (var file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
+        {
+            var target = Path.Combine(feed.FullName, Path.GetRelativePath(source, file));
+            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+            File.Copy(file, target);
+        }
+
+        var makeFirmware = new ProcessStartInfo("python3") { RedirectStandardOutput = true };
+        makeFirmware.ArgumentList.Add(Path.Combine(StandInProcess.StubsDirectory, "make_firmware.py"));
+        makeFirmware.ArgumentList.Add(Path.Combine(feed.FullName, "ota"));
+        using (var process = Process.Start(makeFirmware)!)
+        {
+            process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+        }
+
+        server = new StandInProcess("xk_http.py", "--root", feed.FullName, "--authorization", Authorization);
+        Environment.SetEnvironmentVariable("PYTHONPATH", StandInProcess.StubsDirectory);
+        Environment.SetEnvironmentVariable("XK_TOOLHUB_PM_BASE_URL", server.Address);
+        Environment.SetEnvironmentVariable("XK_TOOLHUB_PM_AUTHORIZATION", Authorization);
+        Environment.SetEnvironmentVariable("XK_TOOLHUB_OTA_BASE_URL", server.Address + "/ota");
+        steps = new FlashDeviceSteps(espToolService, new FlashOtaClient(), new PmSoftwareVersionClient());
+    }
+
+    public void Dispose()
+    {
+        server.Dispose();
+        feed.Delete(recursive: true);
+    }
+
+    [Fact]
+    public async Task FlashesTheManifestFirmwareToFactoryAndRecordsItsVersion()
+    {
+        using var device = RunningOta0("AA:BB:CC:DD:EE:01", "XKP-0001");
+        var progress = new RecordingProgress();
+
+        var result = await steps.RunAsync(device.Address, Plug, null, null, (_, _) => { }, progress, CancellationToken.None);
+
+        Assert.Equal(new DeviceInfo("AA:BB:CC:DD:EE:01", "1.4.2", 0x10000), result);
+        Assert.Equal(100, progress.Values.Last());
+        // otadata is erased, so the bootloader starts factory rather than ota_0.
+        Assert.All(ReadImage(device.Address).AsSpan(0xD000, 0x2000).ToArray(), value => Assert.Equal(0xFF, value));
+        Assert.Equal("1.4.2", PmVersion("AA:BB:CC:DD:EE:01"));
+    }
+
+    [Fact]
+    public async Task ASerialOfAnotherModelAnsweredCancelWritesNothing()
+    {
+        using var device = RunningOta0("AA:BB:CC:DD:EE:01", "XKS-0001");
+        var image = ReadImage(device.Address);
+        (FlashModelOption Suggested, FlashModelOption Selected)? asked = null;
+
+        var result = await steps.RunAsync(device.Address, Plug, null, (suggested, selected) =>
+        {
+            asked = (suggested, selected);
+            return ModelMismatchDecision.Cancel;
+        }, (_, _) => { }, null, CancellationToken.None);
+
+        Assert.Null(result);
+        Assert.Equal((new FlashModelOption("XK Switch", "xk-switch"), Plug), asked);
+        Assert.True(image.AsSpan().SequenceEqual(ReadImage(device.Address)));
+        Assert.Equal("1.0.0", PmVersion("AA:BB:CC:DD:EE:01"));
+    }
+
+    [Fact]
+    public async Task ACustomPackageErasesTheFlashAndWritesEachFileAtItsOwnTablesOffset()
+    {
+        using var device = new StandInProcess("xk_device.py", "--mac", "AA:BB:CC:DD:EE:02");
+        WriteImage(device.Address, 0xF00000, new byte[] { 0x00 });
+        var files = new (uint Offset, string Name, byte[] Bytes)[]
+        {
+            (0x0, "bootloader.bin", Enumerable.Repeat((byte)0xE9, 64).ToArray()),
+            (0x8000, "partition-table.bin", FlashImages.Table(otaData: 0xE000, factory: 0x20000, ota0: 0x120000)),
+            (0xE000, "ota_data_initial.bin", Enumerable.Repeat((byte)0xFF, 0x2000).ToArray()),
+            (0x20000, "factory.bin", FlashImages.App("9.9.0")),
+            (0x120000, "ota_0.bin", FlashImages.App("9.9.1"))
+        };
+        foreach (var file in files)
+        {
+            File.WriteAllBytes(Path.Combine(feed.FullName, file.Name), file.Bytes);
+        }
+
+        string PackageFile(int index) => Path.Combine(feed.FullName, files[index].Name);
+        var package = new CustomFlashPackage(Path.Combine(feed.FullName, "custom.zip"), feed.FullName, PackageFile(0), PackageFile(1), PackageFile(2), PackageFile(3), PackageFile(4));
+
+        var result = await steps.RunAsync(device.Address, new FlashModelOption("Custom package (.zip)", "custom", IsCustom: true), package, null, (_, _) => { }, null, CancellationToken.None);
+
+        Assert.Equal(new DeviceInfo("AA:BB:CC:DD:EE:02", "9.9.0", 0x20000), result);
+        var image = ReadImage(device.Address);
+        Assert.Equal(0xFF, image[0xF00000]);
+        Assert.All(files, file => Assert.Equal(file.Bytes, image.AsSpan((int)file.Offset, file.Bytes.Length).ToArray()));
+    }
+
+    [Fact]
+    public async Task StopFromTheFirstProgressReportEndsTheRunAndKeepsThePmVersion()
+    {
+        using var device = RunningOta0("AA:BB:CC:DD:EE:02", "XKP-0002");
+        using var cancellation = new CancellationTokenSource();
+        // As FlashTabViewModel.Stop does.
+        var progress = new RecordingProgress(_ =>
+        {
+            cancellation.Cancel();
+            espToolService.AbortActiveOperations();
+        });
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
+            steps.RunAsync(device.Address, Plug, null, null, (_, _) => { }, progress, cancellation.Token));
+
+        // esptool was ended before it wrote the factory partition.
+        Assert.Equal(0xFF, ReadImage(device.Address)[0x10000]);
+        Assert.Equal("1.0.0", PmVersion("AA:BB:CC:DD:EE:02"));
+    }
+
+    /// <summary>
+    /// A device whose table has a factory partition, running version 1.0.0 from ota_0.
+    /// </summary>
+    private static StandInProcess RunningOta0(string mac, string serial)
+    {
+        var device = new StandInProcess("xk_device.py", "--mac", mac, "--serial", serial);
+        WriteImage(device.Address, 0x8000, FlashImages.Table());
+        WriteImage(device.Address, 0xD000, new byte[32]);
+        WriteImage(device.Address, 0x110000, FlashImages.App("1.0.0"));
+        return device;
+    }
+
+    private static string ImagePath(string port) =>
+        Path.Combine(Path.GetTempPath(), "xk-device-standin", port.Trim('/').Replace('/', '_') + ".bin");
+
+    private static byte[] ReadImage(string port) => File.ReadAllBytes(ImagePath(port));
+
+    private static void WriteImage(string port, long offset, byte[] bytes)
+    {
+        using var image = new FileStream(ImagePath(port), FileMode.Open, FileAccess.Write);
+        image.Position = offset;
+        image.Write(bytes);
+    }
+
+    private string? PmVersion(string mac)
+    {
+        using var records = JsonDocument.Parse(File.ReadAllText(Path.Combine(feed.FullName, "pm-records.json")));
+        return records.RootElement.GetProperty("devices").GetProperty(mac).GetProperty("swVer").GetString();
     }
 }
 
