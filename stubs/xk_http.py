@@ -28,6 +28,8 @@ class Handler(BaseHTTPRequestHandler):
         self.send_response(status)
         self.send_header("Content-Type", content_type)
         self.send_header("Content-Length", str(len(data)))
+        # HTTP/1.0 closes each connection; saying so keeps a client from reusing a closed socket
+        self.send_header("Connection", "close")
         self.end_headers()
         self.wfile.write(data)
 
