@@ -129,8 +129,9 @@ internal sealed class InstalledToolStore : IInstalledToolStore
             return [];
         }
 
-        // Unreadable or malformed JSON gives an empty list, and the disk scan in LoadAsync then
-        // rebuilds the list.
+        // Malformed JSON gives an empty list, and the disk scan in LoadAsync then rebuilds the
+        // list. A locked or unreadable file and a cancelled token throw instead, so no caller
+        // overwrites the real contents with an empty list.
         try
         {
             await using var stream = File.OpenRead(filePath);
@@ -139,7 +140,7 @@ internal sealed class InstalledToolStore : IInstalledToolStore
 
             return records ?? [];
         }
-        catch
+        catch (JsonException)
         {
             return [];
         }
@@ -319,9 +320,9 @@ internal sealed class InstalledToolStore : IInstalledToolStore
             return false;
         }
 
-        var normalizedToolDirectory = Path.GetFullPath(toolDirectory);
-        // This is a plain prefix test on the full paths, so a sibling folder whose name starts
-        // with the tool directory's name also passes.
+        // The prefix ends with a separator, so a sibling folder whose name starts with the tool
+        // directory's name does not pass.
+        var normalizedToolDirectory = Path.TrimEndingDirectorySeparator(Path.GetFullPath(toolDirectory)) + Path.DirectorySeparatorChar;
         return Path.GetFullPath(record.InstallPath).StartsWith(normalizedToolDirectory, StringComparison.OrdinalIgnoreCase)
             && File.Exists(Path.Combine(record.InstallPath, record.EntryAssembly));
     }

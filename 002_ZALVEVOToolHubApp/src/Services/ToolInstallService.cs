@@ -41,7 +41,7 @@ internal sealed class ToolInstallService : IToolInstallService
         ValidateCatalogItem(tool);
 
         // The GUID keeps concurrent installs of the same tool from sharing one temp file.
-        var tempFile = Path.Combine(Path.GetTempPath(), $"xk-toolhub-{tool.Id}-{Guid.NewGuid():N}.zip");
+        var tempFile = Path.Combine(Path.GetTempPath(), $"xk-toolhub-{SanitizePathPart(tool.Id)}-{Guid.NewGuid():N}.zip");
         // Each install gets a fresh timestamped folder under id and version, so a reinstall never
         // overwrites files a loaded module may still hold open.
         var installRoot = Path.Combine(

@@ -96,6 +96,11 @@ public sealed class ToolLibraryTests : IDisposable
 
         Assert.Equal(reinstalled.InstallPath, Assert.Single(await installService.GetInstalledToolsAsync()).InstallPath);
         Assert.DoesNotContain(ReadStore(), record => record.IsRemoved);
+
+        // A cancelled removal must leave the store file as it was, not rewrite it from nothing.
+        var before = File.ReadAllText(StoreFile);
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => new InstalledToolStore(paths).MarkRemovedAsync("counter", new CancellationToken(true)));
+        Assert.Equal(before, File.ReadAllText(StoreFile));
     }
 
     [Fact]
