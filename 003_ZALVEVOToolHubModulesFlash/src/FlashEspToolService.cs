@@ -895,6 +895,7 @@ internal sealed class FlashEspToolService
 
         // The command is resent up to SerialRetries times, each followed by up to
         // SerialReadAttempts reads; worst case is about 5 * 3 * 2 seconds before giving up.
+        Task<int>? readTask = null;
         for (var retry = 0; retry < SerialRetries; retry++)
         {
             cancellationToken.ThrowIfCancellationRequested();
@@ -907,12 +908,12 @@ internal sealed class FlashEspToolService
 
                 try
                 {
-                    var readTask = serialPort.BaseStream.ReadAsync(buffer, 0, buffer.Length, cancellationToken);
+                    readTask ??= serialPort.BaseStream.ReadAsync(buffer, 0, buffer.Length, cancellationToken);
                     var timeoutTask = Task.Delay(SerialTimeoutMilliseconds, cancellationToken);
 
                     // The read is raced against a separate delay so a stalled read does not block
                     // past the timeout; a timed-out read task is left pending and the next attempt
-                    // starts a new one on the same buffer.
+                    // waits on it again, so a late reply is not taken by an orphaned read.
                     var completed = await Task.WhenAny(readTask, timeoutTask);
                     if (completed == timeoutTask)
                     {
@@ -920,6 +921,7 @@ internal sealed class FlashEspToolService
                     }
 
                     var read = readTask.Result;
+                    readTask = null;
                     if (read <= 0)
                     {
                         continue;
