@@ -2,12 +2,12 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
+using System.Windows.Media;
 using System.ComponentModel;
-using System.Collections.Generic;
 
 namespace ZALVEVO.ToolHub.Modules.Provisioning;
 
-public partial class ProvisioningView : System.Windows.Controls.UserControl
+public partial class ProvisioningView : UserControl
 {
     /// <summary>
     /// Keys have to equal the XAML header text exactly (ordinal comparison); a header with no entry
@@ -137,10 +137,10 @@ public partial class ProvisioningView : System.Windows.Controls.UserControl
     private static T? FindVisualParent<T>(DependencyObject child)
         where T : DependencyObject
     {
-        var current = System.Windows.Media.VisualTreeHelper.GetParent(child);
+        var current = VisualTreeHelper.GetParent(child);
         while (current is not null and not T)
         {
-            current = System.Windows.Media.VisualTreeHelper.GetParent(current);
+            current = VisualTreeHelper.GetParent(current);
         }
 
         return current as T;

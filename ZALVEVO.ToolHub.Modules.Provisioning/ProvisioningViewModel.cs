@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Globalization;
-using System.IO.Ports;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
@@ -811,15 +810,13 @@ internal sealed partial class ProvisioningViewModel : INotifyPropertyChanged, IM
         BeginDriverPromptSession();
         EspNowToken = string.Empty;
         ClearDiscoveredTargets();
-        var waitPerChannelMs = EspNowScanWaitMs;
-
-        if (!TryBuildEspNowScanCommand(waitPerChannelMs, out var command, out var scanLabel))
+        if (!TryBuildEspNowScanCommand(EspNowScanWaitMs, out var command, out var scanLabel))
         {
             SetStatus("Invalid scan channel list. Use 1-13 with | separator", ProvisioningLogLevel.Error);
             return;
         }
 
-        var responseTimeout = GetEspNowScanResponseTimeout(waitPerChannelMs);
+        var responseTimeout = GetEspNowScanResponseTimeout(EspNowScanWaitMs);
         var success = await ExecuteCommandAsync("ESP-NOW scan", command, responseTimeout, updateToken: true);
         if (!success)
         {
@@ -877,9 +874,8 @@ internal sealed partial class ProvisioningViewModel : INotifyPropertyChanged, IM
             return;
         }
 
-        var waitMs = EspNowStatusWaitMs;
-        var command = $"XKUC+ESPNOWSTATUS,{EspNowToken},{waitMs},{targets}";
-        await ExecuteCommandAsync("ESP-NOW status", command, GetEspNowCommandResponseTimeout(waitMs));
+        var command = $"XKUC+ESPNOWSTATUS,{EspNowToken},{EspNowStatusWaitMs},{targets}";
+        await ExecuteCommandAsync("ESP-NOW status", command, GetEspNowCommandResponseTimeout(EspNowStatusWaitMs));
     }
 
     private async Task EspNowRebootAsync()
@@ -899,9 +895,8 @@ internal sealed partial class ProvisioningViewModel : INotifyPropertyChanged, IM
             return;
         }
 
-        var waitMs = EspNowRebootWaitMs;
-        var command = $"XKUC+ESPNOWREBOOT,{EspNowToken},{waitMs},{targets}";
-        await ExecuteCommandAsync("ESP-NOW reboot", command, GetEspNowCommandResponseTimeout(waitMs));
+        var command = $"XKUC+ESPNOWREBOOT,{EspNowToken},{EspNowRebootWaitMs},{targets}";
+        await ExecuteCommandAsync("ESP-NOW reboot", command, GetEspNowCommandResponseTimeout(EspNowRebootWaitMs));
     }
 
     private async Task EspNowResetWifiAsync()
@@ -921,9 +916,8 @@ internal sealed partial class ProvisioningViewModel : INotifyPropertyChanged, IM
             return;
         }
 
-        var waitMs = EspNowResetWifiWaitMs;
-        var command = $"XKUC+ESPNOWRSTWIFI,{EspNowToken},{waitMs},{targets}";
-        await ExecuteCommandAsync("ESP-NOW reset Wi-Fi", command, GetEspNowCommandResponseTimeout(waitMs));
+        var command = $"XKUC+ESPNOWRSTWIFI,{EspNowToken},{EspNowResetWifiWaitMs},{targets}";
+        await ExecuteCommandAsync("ESP-NOW reset Wi-Fi", command, GetEspNowCommandResponseTimeout(EspNowResetWifiWaitMs));
     }
 
     private async Task StartBroadcastAsync()
@@ -1233,14 +1227,13 @@ internal sealed partial class ProvisioningViewModel : INotifyPropertyChanged, IM
         // with the install message, without touching the port.
         if (driverPromptRejectedInCurrentAction)
         {
-            var blockedMessage = DriverInstallRequiredMessage;
-            LastResponse = blockedMessage;
+            LastResponse = DriverInstallRequiredMessage;
             if (updateCurrentWifiStatus)
             {
-                CurrentWifiStatus = blockedMessage;
+                CurrentWifiStatus = DriverInstallRequiredMessage;
             }
 
-            SetStatus(blockedMessage, ProvisioningLogLevel.Error);
+            SetStatus(DriverInstallRequiredMessage, ProvisioningLogLevel.Error);
             return false;
         }
 
@@ -1536,7 +1529,7 @@ internal sealed partial class ProvisioningViewModel : INotifyPropertyChanged, IM
             return key;
         }
 
-        var culture = CultureInfo.InvariantCulture.TextInfo;
+        var textInfo = CultureInfo.InvariantCulture.TextInfo;
         return string.Join(" ", tokens.Select(token =>
         {
             // Short all-letter parts are taken as acronyms and upper-cased, for example ap_ssid
@@ -1546,7 +1539,7 @@ internal sealed partial class ProvisioningViewModel : INotifyPropertyChanged, IM
                 return token.ToUpperInvariant();
             }
 
-            return culture.ToTitleCase(token.ToLowerInvariant());
+            return textInfo.ToTitleCase(token.ToLowerInvariant());
         }));
     }
 
@@ -1703,7 +1696,7 @@ internal sealed partial class ProvisioningViewModel : INotifyPropertyChanged, IM
                 continue;
             }
 
-            GetTargetBuilder(builders, index).Mac = match.Groups[2].Value.Trim().ToUpperInvariant();
+            GetScanTargetBuilder(builders, index).Mac = match.Groups[2].Value.Trim().ToUpperInvariant();
         }
 
         foreach (Match match in TargetSerialRegex.Matches(normalized))
@@ -1713,7 +1706,7 @@ internal sealed partial class ProvisioningViewModel : INotifyPropertyChanged, IM
                 continue;
             }
 
-            GetTargetBuilder(builders, index).Serial = match.Groups[2].Value.Trim();
+            GetScanTargetBuilder(builders, index).Serial = match.Groups[2].Value.Trim();
         }
 
         foreach (Match match in TargetRssiRegex.Matches(normalized))
@@ -1723,7 +1716,7 @@ internal sealed partial class ProvisioningViewModel : INotifyPropertyChanged, IM
                 continue;
             }
 
-            GetTargetBuilder(builders, index).Rssi = match.Groups[2].Value.Trim();
+            GetScanTargetBuilder(builders, index).Rssi = match.Groups[2].Value.Trim();
         }
 
         foreach (Match match in TargetChannelRegex.Matches(normalized))
@@ -1733,7 +1726,7 @@ internal sealed partial class ProvisioningViewModel : INotifyPropertyChanged, IM
                 continue;
             }
 
-            GetTargetBuilder(builders, index).Channel = match.Groups[2].Value.Trim();
+            GetScanTargetBuilder(builders, index).Channel = match.Groups[2].Value.Trim();
         }
 
         foreach (Match match in TargetWifiConfiguredRegex.Matches(normalized))
@@ -1744,7 +1737,7 @@ internal sealed partial class ProvisioningViewModel : INotifyPropertyChanged, IM
             }
 
             // Any value other than 1 reads as No, including a value that cannot be parsed.
-            GetTargetBuilder(builders, index).WifiConfigured = match.Groups[2].Value.Trim() == "1" ? "Yes" : "No";
+            GetScanTargetBuilder(builders, index).WifiConfigured = match.Groups[2].Value.Trim() == "1" ? "Yes" : "No";
         }
 
         // Entries are ordered by device index from the reply, and entries without a MAC are
@@ -1989,7 +1982,7 @@ internal sealed partial class ProvisioningViewModel : INotifyPropertyChanged, IM
                 StringComparer.OrdinalIgnoreCase);
     }
 
-    private static ProvisioningScanTargetBuilder GetTargetBuilder(
+    private static ProvisioningScanTargetBuilder GetScanTargetBuilder(
         IDictionary<int, ProvisioningScanTargetBuilder> map,
         int index)
     {
@@ -2047,11 +2040,11 @@ internal sealed partial class ProvisioningViewModel : INotifyPropertyChanged, IM
         RaiseCommandStates();
     }
 
-    private bool TryBuildEspNowScanCommand(int timeout, out string command, out string scanLabel)
+    private bool TryBuildEspNowScanCommand(int waitPerChannelMs, out string command, out string scanLabel)
     {
         if (!EspNowUseMultiChannelScan)
         {
-            command = $"XKUC+ESPNOWSCAN,{timeout}";
+            command = $"XKUC+ESPNOWSCAN,{waitPerChannelMs}";
             scanLabel = "single-channel";
             return true;
         }
@@ -2063,7 +2056,7 @@ internal sealed partial class ProvisioningViewModel : INotifyPropertyChanged, IM
             return false;
         }
 
-        command = $"XKUC+ESPNOWSCANMC,{normalizedChannels},{timeout}";
+        command = $"XKUC+ESPNOWSCANMC,{normalizedChannels},{waitPerChannelMs}";
         scanLabel = $"multi-channel ({normalizedChannels})";
         return true;
     }

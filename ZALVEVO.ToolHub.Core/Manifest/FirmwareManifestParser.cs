@@ -8,7 +8,7 @@ public sealed class FirmwareManifestParser : IFirmwareManifestParser
     {
         using var document = JsonDocument.Parse(json);
         var root = document.RootElement;
-        // Every gap is collected first, so one error names all of them.
+        // Every missing field is collected first, so one error names all of them.
         var missing = new List<string>();
         var models = new List<FirmwareManifestModel>();
         if (root.ValueKind != JsonValueKind.Object
