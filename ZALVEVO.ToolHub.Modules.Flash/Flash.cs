@@ -1,12 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Media;
-using Microsoft.Win32;
 using ZALVEVO.ToolHub.Core.Logging;
 using ZALVEVO.ToolHub.Core.Modules;
-using ZALVEVO.ToolHub.Core.Ui;
 
 namespace ZALVEVO.ToolHub.Modules.Flash;
 
@@ -82,7 +78,7 @@ public sealed class FlashModule : IModule
         var userPromptService = serviceProvider.GetService(typeof(Core.App.IUserPromptService)) as Core.App.IUserPromptService;
         // Each call to CreateView builds its own tool service and clients, so separate views share
         // no state.
-        var toolService = new FlashEspToolService(null);
+        var toolService = new FlashEspToolService();
         var otaClient = new FlashOtaClient();
         var pmVersionClient = new PmSoftwareVersionClient();
         var viewModel = new FlashViewModel(toolService, otaClient, pmVersionClient, logService, userPromptService);

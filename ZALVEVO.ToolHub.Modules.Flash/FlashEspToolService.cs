@@ -5,7 +5,6 @@ using System.IO;
 using System.IO.Ports;
 using System.Text;
 using System.Text.RegularExpressions;
-using SerialConsts = System.IO.Ports;
 
 namespace ZALVEVO.ToolHub.Modules.Flash;
 
@@ -116,8 +115,8 @@ internal sealed class FlashEspToolService
         {
             // An exit code of 0 with some version text on stdout counts as esptool being
             // importable.
-            var module = await RunPythonAsync("-c \"import esptool; print(esptool.__version__)\"", null, null, cancellationToken);
-            if (module.ExitCode == 0 && !string.IsNullOrWhiteSpace(module.StandardOutput))
+            var importCheck = await RunPythonAsync("-c \"import esptool; print(esptool.__version__)\"", null, null, cancellationToken);
+            if (importCheck.ExitCode == 0 && !string.IsNullOrWhiteSpace(importCheck.StandardOutput))
             {
                 return true;
             }
@@ -126,9 +125,9 @@ internal sealed class FlashEspToolService
             // and treated as failure.
             if (IsEmbeddedPythonRuntime())
             {
-                var detail = string.IsNullOrWhiteSpace(module.StandardError)
-                    ? module.StandardOutput
-                    : module.StandardError;
+                var detail = string.IsNullOrWhiteSpace(importCheck.StandardError)
+                    ? importCheck.StandardOutput
+                    : importCheck.StandardError;
                 log?.Invoke("Embedded esptool runtime is not ready: " + detail.Trim());
                 return false;
             }
@@ -724,9 +723,9 @@ internal sealed class FlashEspToolService
         return new SerialPort(
             comPort,
             SerialBaudRate,
-            SerialConsts.Parity.None,
+            Parity.None,
             SerialDataBits,
-            SerialConsts.StopBits.One)
+            StopBits.One)
         {
             DtrEnable = false,
             RtsEnable = false,

@@ -115,15 +115,13 @@ internal sealed class FlashViewModel : IDisposable, IModuleNavigationGuard, INot
 
     private void OnChildPropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
-        // The match is by property name string, so it covers Bulk too as long as Bulk keeps the
-        // same member names.
-        if (string.Equals(e.PropertyName, nameof(FlashAutoViewModel.IsOperationInProgress), StringComparison.Ordinal))
+        if (string.Equals(e.PropertyName, nameof(FlashTabViewModel.IsOperationInProgress), StringComparison.Ordinal))
         {
             OnPropertyChanged(nameof(IsTabSelectionEnabled));
             return;
         }
 
-        if (!string.Equals(e.PropertyName, nameof(FlashAutoViewModel.MiniLogText), StringComparison.Ordinal))
+        if (!string.Equals(e.PropertyName, nameof(FlashTabViewModel.MiniLogText), StringComparison.Ordinal))
         {
             return;
         }

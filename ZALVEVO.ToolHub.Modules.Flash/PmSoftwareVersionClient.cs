@@ -72,8 +72,8 @@ internal sealed class PmSoftwareVersionClient
         // The body is read before the status check, so a failed lookup still returns the server's
         // message.
         var lookupBody = await lookupResponse.Content.ReadAsStringAsync(cancellationToken);
-        // No PATCH is sent after a failed lookup. The patch status is null and the attempted flag
-        // is false.
+        // No PATCH is sent after a failed lookup. The patch status is null and both success flags
+        // are false.
         if (!lookupResponse.IsSuccessStatusCode)
         {
             return new PmSoftwareVersionSyncResult(
