@@ -2,7 +2,7 @@ using System.Windows;
 using ZALVEVO.ToolHub.App.Services;
 using ZALVEVO.ToolHub.App.ViewModels;
 using ZALVEVO.ToolHub.Core.Tools;
-using CoreVelopack = ZALVEVO.ToolHub.Core.App;
+using CoreApp = ZALVEVO.ToolHub.Core.App;
 using ZALVEVO.ToolHub.Core.Logging;
 using Microsoft.Extensions.DependencyInjection;
 using ZALVEVO.ToolHub.Modules.Flash;
@@ -10,12 +10,11 @@ using ZALVEVO.ToolHub.Modules.MqttSettings;
 using ZALVEVO.ToolHub.Modules.Provisioning;
 using ZALVEVO.ToolHub.Core.Modules;
 using Velopack;
-using Velopack.Sources;
 using ZALVEVO.ToolHub.Core.Work;
 
 namespace ZALVEVO.ToolHub.App;
 
-public partial class App : System.Windows.Application
+public partial class App : Application
 {
     /// <summary>
     /// Stays null until OnStartup runs, which is why OnExit disposes it with a null check.
@@ -34,9 +33,9 @@ public partial class App : System.Windows.Application
         // current location whichever hook fires.
         VelopackApp
             .Build()
-            .OnBeforeUpdateFastCallback(_ => CoreVelopack.AppDataMigration.MigrateFromLegacyLocation())
-            .OnAfterUpdateFastCallback(_ => CoreVelopack.AppDataMigration.MigrateFromLegacyLocation())
-            .OnAfterInstallFastCallback(_ => CoreVelopack.AppDataMigration.MigrateFromLegacyLocation())
+            .OnBeforeUpdateFastCallback(_ => CoreApp.AppDataMigration.MigrateFromLegacyLocation())
+            .OnAfterUpdateFastCallback(_ => CoreApp.AppDataMigration.MigrateFromLegacyLocation())
+            .OnAfterInstallFastCallback(_ => CoreApp.AppDataMigration.MigrateFromLegacyLocation())
             .Run();
 
         var app = new App();
@@ -69,26 +68,26 @@ public partial class App : System.Windows.Application
         // Read once here, then shared as a fixed instance for the whole session.
         var updateSettings = UpdateSettings.LoadFromEnvironment();
 
-        services.AddSingleton<CoreVelopack.IAppPaths, CoreVelopack.DefaultAppPaths>();
-        services.AddSingleton<CoreVelopack.IAppVersionProvider, CoreVelopack.AssemblyAppVersionProvider>();
-        services.AddSingleton<CoreVelopack.IAppRuntimeContext>(_ => new CoreVelopack.AppRuntimeContext(CoreVelopack.HubMode.TechOs));
+        services.AddSingleton<CoreApp.IAppPaths, CoreApp.DefaultAppPaths>();
+        services.AddSingleton<CoreApp.IAppVersionProvider, CoreApp.AssemblyAppVersionProvider>();
+        services.AddSingleton<CoreApp.IAppRuntimeContext>(_ => new CoreApp.AppRuntimeContext(CoreApp.HubMode.TechOs));
         services.AddSingleton(updateSettings);
-        services.AddSingleton<CoreVelopack.IUpdateService, VelopackUpdateService>();
-        services.AddSingleton<CoreVelopack.IUserPromptService, UserPromptService>();
+        services.AddSingleton<CoreApp.IUpdateService, VelopackUpdateService>();
+        services.AddSingleton<CoreApp.IUserPromptService, UserPromptService>();
 
         services.AddSingleton<IWorkScheduler, InlineWorkScheduler>();
         services.AddSingleton<ZALVEVO.ToolHub.Core.Manifest.IFirmwareManifestParser, ZALVEVO.ToolHub.Core.Manifest.FirmwareManifestParser>();
-        services.AddSingleton<ZALVEVO.ToolHub.Core.Tools.IInstalledToolStore, InstalledToolStore>();
-        services.AddSingleton<ZALVEVO.ToolHub.Core.Tools.IToolCatalogService, ToolCatalogService>();
-        services.AddSingleton<ZALVEVO.ToolHub.Core.Tools.IToolInstallService, ToolInstallService>();
-        services.AddSingleton<ZALVEVO.ToolHub.Core.Tools.IDynamicModuleLoader, DynamicModuleLoader>();
+        services.AddSingleton<IInstalledToolStore, InstalledToolStore>();
+        services.AddSingleton<IToolCatalogService, ToolCatalogService>();
+        services.AddSingleton<IToolInstallService, ToolInstallService>();
+        services.AddSingleton<IDynamicModuleLoader, DynamicModuleLoader>();
 
         services.AddSingleton<ILogService, FileLogService>();
         // The three IModule registrations are kept together. Anything resolving the collection
         // gets them in registration order.
         services.AddSingleton<IModule, FlashModule>();
-        services.AddSingleton<ZALVEVO.ToolHub.Core.Modules.IModule, MqttEndpointModule>();
-        services.AddSingleton<ZALVEVO.ToolHub.Core.Modules.IModule, ProvisioningModule>();
+        services.AddSingleton<IModule, MqttEndpointModule>();
+        services.AddSingleton<IModule, ProvisioningModule>();
         services.AddSingleton<IModuleRegistry, ModuleRegistry>();
         services.AddSingleton<MainWindowViewModel>();
         services.AddSingleton<MainWindow>();

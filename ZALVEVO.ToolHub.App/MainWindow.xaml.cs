@@ -5,7 +5,7 @@ using ZALVEVO.ToolHub.App.ViewModels;
 
 namespace ZALVEVO.ToolHub.App;
 
-public partial class MainWindow : System.Windows.Window
+public partial class MainWindow : Window
 {
     private readonly MainWindowViewModel viewModel;
     /// <summary>
@@ -24,10 +24,10 @@ public partial class MainWindow : System.Windows.Window
         // Passing true as handledEventsToo makes logging still see clicks and selections that a
         // control or command has already marked handled.
         this.AddHandler(System.Windows.Controls.Primitives.ButtonBase.ClickEvent, new RoutedEventHandler(this.OnAnyButtonClick), true);
-        this.AddHandler(System.Windows.Controls.Primitives.Selector.SelectionChangedEvent, new System.Windows.Controls.SelectionChangedEventHandler(this.OnAnySelectionChanged), true);
+        this.AddHandler(System.Windows.Controls.Primitives.Selector.SelectionChangedEvent, new SelectionChangedEventHandler(this.OnAnySelectionChanged), true);
         // This is a second handler for the same routed event. It only reacts when the source is a
         // TabControl.
-        this.AddHandler(System.Windows.Controls.Primitives.Selector.SelectionChangedEvent, new System.Windows.Controls.SelectionChangedEventHandler(this.OnAnyTabSelectionChanged), true);
+        this.AddHandler(System.Windows.Controls.Primitives.Selector.SelectionChangedEvent, new SelectionChangedEventHandler(this.OnAnyTabSelectionChanged), true);
     }
 
     private void OnLoaded(object sender, RoutedEventArgs e)
@@ -56,7 +56,7 @@ public partial class MainWindow : System.Windows.Window
         this.viewModel.LogUiInteraction("button_click", elementName, valueText);
     }
 
-    private void OnAnySelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+    private void OnAnySelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         if (!this.interactionLoggingReady)
         {
@@ -82,7 +82,7 @@ public partial class MainWindow : System.Windows.Window
         }
     }
 
-    private void OnAnyTabSelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+    private void OnAnyTabSelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         if (!this.interactionLoggingReady)
         {
@@ -107,7 +107,7 @@ public partial class MainWindow : System.Windows.Window
     /// <summary>
     /// Gives "Button#SaveButton" when the element has a name, or just "Button" when it does not.
     /// </summary>
-    private static string DescribeElement(System.Windows.FrameworkElement element)
+    private static string DescribeElement(FrameworkElement element)
     {
         if (!string.IsNullOrWhiteSpace(element.Name))
         {

@@ -117,7 +117,7 @@ internal sealed class ToolInstallService : IToolInstallService
         }
 
         await installedToolStore.MarkRemovedAsync(toolId, cancellationToken).ConfigureAwait(false);
-        QueueRetiredInstallPath(record.InstallPath);
+        RetireInstallPath(record.InstallPath);
     }
 
     private async Task DownloadAsync(string downloadUrl, string tempFile, IProgress<int>? progress, CancellationToken cancellationToken)
@@ -194,9 +194,9 @@ internal sealed class ToolInstallService : IToolInstallService
         }
     }
 
-    private static async Task<ToolPackageManifest> ReadPackageManifestAsync(string installPath, CancellationToken cancellationToken)
+    private static async Task<ToolPackageManifest> ReadPackageManifestAsync(string packageDirectory, CancellationToken cancellationToken)
     {
-        var manifestPath = Path.Combine(installPath, "tool-package.json");
+        var manifestPath = Path.Combine(packageDirectory, "tool-package.json");
         if (!File.Exists(manifestPath))
         {
             throw new InvalidOperationException("Tool package manifest not found.");
@@ -280,7 +280,7 @@ internal sealed class ToolInstallService : IToolInstallService
     /// The folder is renamed into .retired with a GUID suffix instead of deleted, since its files
     /// may still be loaded. Any move failure is ignored.
     /// </summary>
-    private void QueueRetiredInstallPath(string installPath)
+    private void RetireInstallPath(string installPath)
     {
         if (string.IsNullOrWhiteSpace(installPath))
         {

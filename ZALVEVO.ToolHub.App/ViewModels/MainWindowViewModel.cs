@@ -317,7 +317,7 @@ public sealed class ToolLibraryViewModel : INotifyPropertyChanged
 
     public ObservableCollection<ToolLibraryItemViewModel> Tools { get; }
 
-    public System.ComponentModel.ICollectionView ToolsView { get; }
+    public ICollectionView ToolsView { get; }
 
     public ICommand RefreshCommand { get; }
 

@@ -4,7 +4,7 @@ using ZALVEVO.ToolHub.App.ViewModels;
 
 namespace ZALVEVO.ToolHub.App.Views;
 
-public partial class StartView : System.Windows.Controls.UserControl
+public partial class StartView : UserControl
 {
     public StartView()
     {

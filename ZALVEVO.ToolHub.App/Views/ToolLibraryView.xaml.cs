@@ -1,9 +1,8 @@
-using System.Windows;
 using System.Windows.Controls;
 
 namespace ZALVEVO.ToolHub.App.Views;
 
-public partial class ToolLibraryView : System.Windows.Controls.UserControl
+public partial class ToolLibraryView : UserControl
 {
     /// <summary>
     /// This view has no logic of its own beyond loading its markup.

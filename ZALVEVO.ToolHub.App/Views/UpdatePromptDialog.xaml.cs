@@ -1,6 +1,5 @@
 using System.Runtime.CompilerServices;
 using System.ComponentModel;
-using System.Threading.Tasks;
 using System.Windows;
 
 namespace ZALVEVO.ToolHub.App.Views;

@@ -1,5 +1,4 @@
 using System.ComponentModel;
-using System.Runtime.CompilerServices;
 using System.Windows.Input;
 using ZALVEVO.ToolHub.Core.App;
 using ZALVEVO.ToolHub.Core.Logging;
